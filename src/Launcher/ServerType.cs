@@ -1,0 +1,11 @@
+namespace Launcher
+{
+    public enum ServerType
+    {
+        None,
+        QA,
+        PreProd,
+        Slots,
+        Prod
+    }
+}
