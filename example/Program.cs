@@ -4,9 +4,21 @@ namespace Launcher
     {
         private const string usage = "Usage: Launcher.Example <None|QA|PreProd|Slots|Prod> <url of the game's zip> <install folder>";
 
-        public static async Task<int> Main(string[] args)
+        // Started without arguments, as the launcher's own update starts its setup, it needs no Launcher.dll beside it.
+        public static int Main(string[] args)
         {
-            if (args.Length < 3 || Array.IndexOf(Enum.GetNames(typeof(ServerType)), args[0]) < 0)
+            if (args.Length < 3)
+            {
+                Console.WriteLine(usage);
+                return 1;
+            }
+
+            return Run(args).GetAwaiter().GetResult();
+        }
+
+        private static async Task<int> Run(string[] args)
+        {
+            if (Array.IndexOf(Enum.GetNames(typeof(ServerType)), args[0]) < 0)
             {
                 Console.WriteLine(usage);
                 return 1;

@@ -30,6 +30,11 @@ namespace Launcher
             files["/" + path] = (body, contentEncoding);
         }
 
+        public void Forget(string path)
+        {
+            files.Remove("/" + path);
+        }
+
         private async Task Listen()
         {
             while (true)

@@ -7,7 +7,7 @@ namespace Launcher
 {
     public class LauncherUpdater
     {
-        private static string urlToVersionFile = "https://game4.company.example/win_installer/launcher_version.json";
+        private static string urlToVersionFile = Environment.GetEnvironmentVariable("LAUNCHER_VERSION_URL") ?? "https://game4.company.example/win_installer/launcher_version.json";
 
         private const int currentVersion = 1;
 
