@@ -30,10 +30,11 @@ namespace Launcher
             server.Serve("launcher_version.json", VersionFile(1));
             Assert.Equal((false, false), await new LauncherUpdater("game").CheckUpdate());
 
+            byte[] json = VersionFile(2);
             var gzipped = new MemoryStream();
             using (var gzip = new GZipStream(gzipped, CompressionMode.Compress))
             {
-                gzip.Write(VersionFile(2), 0, VersionFile(2).Length);
+                gzip.Write(json, 0, json.Length);
             }
             server.Serve("launcher_version.json", gzipped.ToArray(), "gzip");
             Assert.Equal((true, false), await new LauncherUpdater("game").CheckUpdate());
