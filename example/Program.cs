@@ -35,7 +35,7 @@ namespace Launcher
                 Console.WriteLine(pair.Key + ": " + pair.Value);
             }
 
-            var updater = new LauncherUpdater(installFolder);
+            var updater = new LauncherUpdater(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
             updater.ProgressDownloadChanged += progress =>
             {
                 Console.WriteLine($"Launcher setup: {progress.bytesDownloaded} of {progress.totalBytes} bytes, {progress.speed} bytes/s");

@@ -14,7 +14,7 @@ public class ZipExtractor
         catch (Exception ex)
         {
             Console.WriteLine("Ошибка при проверке свободного места на диске: " + ex.Message);
-            return false;
+            return true;
         }
     }
 

@@ -57,6 +57,43 @@ namespace Launcher
         }
 
         [Fact]
+        public async Task ServerThatIgnoresRangeGivesWholeFileOnce()
+        {
+            using (var server = new TestServer { IgnoresRange = true })
+            {
+                server.Serve("game.zip", game);
+                string folder = NewFolder();
+                File.WriteAllBytes(Path.Combine(folder, "game.zip"), game.Take(100000).ToArray());
+                var downloader = new FileDownloader(server.Url + "game.zip", folder, status => { });
+
+                Assert.True(await downloader.DownloadFileWithRetries(1, 0));
+
+                Assert.Equal(game, File.ReadAllBytes(downloader.PathToFile));
+            }
+        }
+
+        [Fact]
+        public async Task OtherFileOfSameNameIsDownloadedAnew()
+        {
+            using (var server = new TestServer())
+            {
+                server.Serve("game.zip", game);
+                string folder = NewFolder();
+                string pathToFile = Path.Combine(folder, "game.zip");
+                var downloader = new FileDownloader(server.Url + "game.zip", folder, status => { });
+
+                File.WriteAllBytes(pathToFile, new byte[game.Length + 1]);
+                Assert.True(await downloader.DownloadFileWithRetries(1, 0));
+                Assert.Equal(game, File.ReadAllBytes(pathToFile));
+
+                File.WriteAllBytes(pathToFile, new byte[game.Length]);
+                File.SetLastWriteTimeUtc(pathToFile, DateTime.UtcNow.AddDays(-1));
+                Assert.True(await downloader.DownloadFileWithRetries(1, 0));
+                Assert.Equal(game, File.ReadAllBytes(pathToFile));
+            }
+        }
+
+        [Fact]
         public async Task UnknownFileFailsEveryAttempt()
         {
             using (var server = new TestServer())

@@ -49,24 +49,15 @@ namespace Launcher
             byte[] setup = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Launcher.Example.exe"));
             server.Serve("Launcher.Example.exe", setup);
             server.Serve("launcher_version.json", VersionFile(2));
-            string downloads = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")).FullName;
-            string pathToSetup = Path.Combine(downloads, "Launcher.Example.exe");
-            File.Delete(pathToSetup);
+            string folder = FileDownloaderTests.NewFolder();
 
-            var updater = new LauncherUpdater("game");
+            var updater = new LauncherUpdater(folder);
             var progress = new List<(long bytesDownloaded, long totalBytes, bool isSuccess, bool isFailure, long speed)>();
             updater.ProgressDownloadChanged += progress.Add;
-            try
-            {
-                Assert.Equal((true, false), await updater.CheckUpdate());
-                Assert.True(await updater.Update());
-                Assert.Equal(setup, File.ReadAllBytes(pathToSetup));
-                Assert.True(progress.Last().isSuccess);
-            }
-            finally
-            {
-                File.Delete(pathToSetup);
-            }
+            Assert.Equal((true, false), await updater.CheckUpdate());
+            Assert.True(await updater.Update());
+            Assert.Equal(setup, File.ReadAllBytes(Path.Combine(folder, "Launcher.Example.exe")));
+            Assert.True(progress.Last().isSuccess);
         }
     }
 }

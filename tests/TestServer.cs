@@ -3,14 +3,17 @@ using System.Net.Sockets;
 
 namespace Launcher
 {
-    // Serves byte arrays by path on 127.0.0.1 at a free port: HEAD, GET and GET with "Range: bytes=N-".
+    // Serves byte arrays by path on 127.0.0.1 at a free port: HEAD, GET and GET with "Range: bytes=N-",
+    // each with the server's start time as Last-Modified.
     public sealed class TestServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, (byte[] Body, string? ContentEncoding)> files = new Dictionary<string, (byte[], string?)>();
+        private readonly DateTime started = DateTime.UtcNow;
 
         public string Url { get; }
         public List<string?> GetRanges { get; } = new List<string?>();
+        public bool IgnoresRange { get; set; }
 
         public TestServer()
         {
@@ -61,6 +64,7 @@ namespace Launcher
                 return;
             }
 
+            response.AddHeader("Last-Modified", started.ToString("R"));
             if (file.ContentEncoding != null)
             {
                 response.AddHeader("Content-Encoding", file.ContentEncoding);
@@ -71,7 +75,7 @@ namespace Launcher
             if (request.HttpMethod == "GET")
             {
                 GetRanges.Add(range);
-                if (range != null)
+                if (range != null && !IgnoresRange)
                 {
                     start = int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
                     response.StatusCode = 206;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,6 +14,7 @@ namespace Launcher
         private readonly string url;
         private readonly string outputPath;
         private readonly Action<DownloadStatus> progressCallback;
+        private DateTimeOffset? lastModified;
 
         public struct DownloadStatus
         {
@@ -89,6 +91,11 @@ namespace Launcher
                 existingLength = new FileInfo(pathToSaveFile).Length;
             }
 
+            if (existingLength > totalFileSize.Value || File.GetLastWriteTimeUtc(pathToSaveFile) < lastModified)
+            {
+                existingLength = 0;
+            }
+
             if (existingLength >= totalFileSize.Value)
             {
                 PathToFile = pathToSaveFile;
@@ -109,11 +116,16 @@ namespace Launcher
                 var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, getHeadersCts.Token);
                 response.EnsureSuccessStatusCode();
 
+                if (response.StatusCode != HttpStatusCode.PartialContent)
+                {
+                    existingLength = 0;
+                }
+
                 long totalBytes = existingLength + (response.Content.Headers.ContentLength ?? 0);
 
                 var readToEndCts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 using (Stream remoteStream = await response.Content.ReadAsStreamAsync(readToEndCts.Token))
-                using (FileStream fileStream = new FileStream(pathToSaveFile, FileMode.Append, FileAccess.Write))
+                using (FileStream fileStream = new FileStream(pathToSaveFile, existingLength > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
                 {
                     byte[] buffer = new byte[8192];
                     long bytesDownloaded = existingLength;
@@ -161,6 +173,7 @@ namespace Launcher
                     var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                     HttpResponseMessage response = await client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url), cancellationTokenSource.Token);
                     response.EnsureSuccessStatusCode();
+                    lastModified = response.Content.Headers.LastModified;
                     if (response.Content.Headers.ContentLength.HasValue)
                     {
                         return response.Content.Headers.ContentLength.Value;

@@ -21,7 +21,7 @@ namespace Launcher
 
         public LauncherUpdater(string workPath)
         {
-            this.workPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Downloads";
+            this.workPath = workPath;
         }
 
         public async Task<(bool UpdateAvailable,bool Error)> CheckUpdate()
