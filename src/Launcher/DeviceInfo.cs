@@ -35,9 +35,9 @@ namespace Launcher
         {
             string macAddress = GetMacAddress();
             string motherboardInfo = GetMotherboardInfo();
-            string gpuName = GetCpuName();
+            string cpuName = GetCpuName();
 
-            string combinedData = $"{macAddress}|{motherboardInfo}|{gpuName}";
+            string combinedData = $"{macAddress}|{motherboardInfo}|{cpuName}";
 
             using (SHA256 sha256 = SHA256.Create())
             {
