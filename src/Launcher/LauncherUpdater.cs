@@ -51,12 +51,11 @@ namespace Launcher
             
             if (res.IsSuccess)
             {
-                var filepath = res.Filepath;
                 try
                 {
                     var start = new ProcessStartInfo
                     {
-                        FileName = filepath,
+                        FileName = res.Filepath,
                         UseShellExecute = true
                     };
 
@@ -101,14 +100,14 @@ namespace Launcher
         {
             using (var client = new HttpClient())
             {
-                var cts1 = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var response = await client.GetAsync(url,cts1.Token);
+                var getCts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                var response = await client.GetAsync(url,getCts.Token);
                 response.EnsureSuccessStatusCode();
 
 
 
 
-                var cts2 = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                var readCts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 if (response.Content.Headers.ContentEncoding.Contains("gzip"))
                 {
                     using (var gzipStream = new System.IO.Compression.GZipStream(response.Content.ReadAsStream(), System.IO.Compression.CompressionMode.Decompress))
@@ -119,7 +118,7 @@ namespace Launcher
                 }
                 else
                 {
-                    return await response.Content.ReadAsStringAsync(cts2.Token);
+                    return await response.Content.ReadAsStringAsync(readCts.Token);
                 }
             }
         }
