@@ -142,9 +142,8 @@ namespace Launcher
 
                         if (stopwatch.ElapsedMilliseconds > 1000)
                         {
-                            long s = speed;
-                            speed = 0; 
-                            progressCallback(new DownloadStatus { TotalBytes = totalBytes, BytesDownloaded = bytesDownloaded, Speed = s });
+                            progressCallback(new DownloadStatus { TotalBytes = totalBytes, BytesDownloaded = bytesDownloaded, Speed = speed });
+                            speed = 0;
                             stopwatch.Restart();
                         }
 
